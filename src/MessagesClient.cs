@@ -96,13 +96,14 @@ namespace ws
                 messageExit(db.getLastError());
             }
 
+            string apiUrl = Environment.GetEnvironmentVariable("WS_API_URL") ?? "https://www.orders.example/api_be/?ws";
             string url = null;
             while (url == null)
             {
-                url = Request.getString("https://www.orders.example/api_be/?ws");
+                url = Request.getString(apiUrl);
                 if (url == null)
                 {
-                    Helper.wsLog("TimeOut https://www.orders.example/api_be/?ws");
+                    Helper.wsLog("TimeOut " + apiUrl);
                     Console.WriteLine("Obteniendo la url nuevamente");
                     timeOut(5);
                 }
