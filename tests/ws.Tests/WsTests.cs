@@ -13,6 +13,7 @@ namespace ws.Tests
         private static readonly string apiUrl = "http://127.0.0.1:" + port + "/api_be/?ws";
         private static readonly HttpClient http = new HttpClient();
         private static readonly string root = findRoot(AppContext.BaseDirectory);
+        private static readonly string wsExe = Path.Combine(root, "src/bin/Debug/net48/ws.exe");
         private readonly List<Process> processes = new List<Process>();
         private readonly StringBuilder output = new StringBuilder();
 
@@ -80,7 +81,7 @@ namespace ws.Tests
 
         private Process subscribe(string channel)
         {
-            var ws = start("mono", Path.Combine(root, "src/bin/Debug/net48/ws.exe"), channel, "fss1", "ws", "ws");
+            var ws = start("mono", wsExe, channel, "fss1", "ws", "ws");
             waitFor(() => count("Mensaje Recibido: suscrito") == 1, "suscrito");
             Assert.Equal("1", sql("SELECT estado FROM ws"));
             return ws;
@@ -89,7 +90,7 @@ namespace ws.Tests
         private string runToExit(params string[] args)
         {
             lock (output) output.Clear();
-            var ws = start("mono", new[] { Path.Combine(root, "src/bin/Debug/net48/ws.exe") }.Concat(args).ToArray());
+            var ws = start("mono", args.Prepend(wsExe).ToArray());
             Assert.True(ws.WaitForExit(20000), text());
             ws.WaitForExit();
             return text();
@@ -108,10 +109,7 @@ namespace ws.Tests
             info.Environment["WS_API_URL"] = apiUrl;
             var process = Process.Start(info)!;
             processes.Add(process);
-            if (program == "mono")
-            {
-                process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
-            }
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             return process;
         }
