@@ -89,9 +89,9 @@ namespace ws
                 messageExit("Instancia ws activa");
             }
 
-            db.query("UPDATE ws set estado =1");
+            queryResult = db.query("UPDATE ws set estado =1");
 
-            if (db == null)
+            if (queryResult == null)
             {
                 messageExit(db.getLastError());
             }
@@ -155,7 +155,7 @@ namespace ws
                 string[] nameField = { "@comando", "@iduser", "@param" };
                 string[] dataField = { "msgweb", "00000001", message };
                 List<List<string>> queryResult = db.query(sql, nameField, dataField);
-                if (db == null)
+                if (queryResult == null)
                 {
                     messageExit(db.getLastError());
                 }

@@ -30,6 +30,7 @@ namespace ws
                     dataResponse = response.ReadLine();
                     result.Append(dataResponse);
                 }
+                response.Close();
                 return result.ToString();
             }
             catch (Exception e) { Console.WriteLine(e.Message); }

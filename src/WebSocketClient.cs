@@ -25,11 +25,6 @@ namespace ws
                 bs.onMsg(e.Data);
             };
 
-            ws.OnClose += (sender, e) =>
-            {
-                ws.Connect();
-            };
-
             ws.OnOpen += (sender, e) =>
             {
                 bs.onOpen();

@@ -2,7 +2,8 @@
 // GET /api_be/?ws answers the address of its own WebSocket endpoint, wss://127.0.0.1:<port+1>/ws
 // (TLS 1.2, certificate made at start); each connection there gets "conectado", and after
 // {"suscription":"NAME"} "suscrito"; POST /api_be/?canal=NAME sends its body to every connection
-// subscribed to NAME. Usage: dotnet WebServer.dll [port], 8089 when none.
+// subscribed to NAME, and DELETE /api_be/?canal=NAME closes them.
+// Usage: dotnet WebServer.dll [port], 8089 when none.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
@@ -34,6 +35,15 @@ app.MapPost("/api_be/", async (HttpRequest request, string canal) =>
     foreach (var (socket, channel) in channels)
     {
         if (channel == canal) await send(socket, message);
+    }
+    return Results.Ok();
+});
+
+app.MapDelete("/api_be/", async (string canal) =>
+{
+    foreach (var (socket, channel) in channels)
+    {
+        if (channel == canal) await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
     }
     return Results.Ok();
 });

@@ -34,12 +34,15 @@ namespace ws.Tests
         public async Task storesBroadcastsOfItsChannel()
         {
             startServer();
-            subscribe("canal1");
+            var ws = subscribe("canal1");
             await post("canal2", "otro");
             await post("canal1", "pedido 1");
             await post("canal1", "pedido 2");
             waitFor(() => sql("SELECT COUNT(*) FROM maker") == "2", "dos filas en maker");
             Assert.Equal("msgweb\t00000001\tpedido 1\nmsgweb\t00000001\tpedido 2", sql("SELECT comando, iduser, param FROM maker ORDER BY param"));
+            await post("canal1", new string('x', 70000));
+            Assert.True(ws.WaitForExit(20000), text());
+            Assert.Contains("Data too long for column 'param'", text());
         }
 
         [Fact]
@@ -59,12 +62,15 @@ namespace ws.Tests
         {
             var server = startServer();
             subscribe("canal1");
+            (await http.DeleteAsync("http://127.0.0.1:" + port + "/api_be/?canal=canal1")).EnsureSuccessStatusCode();
+            waitFor(() => Regex.IsMatch(text(), "(?s)Websocket Closed.*Mensaje Recibido: suscrito"), "suscripción tras el cierre");
             server.Kill(true);
             waitFor(() => text().Contains("TimeOut " + apiUrl), "TimeOut");
             startServer();
-            waitFor(() => count("Mensaje Recibido: suscrito") >= 2, "segunda suscripción");
+            waitFor(() => count("Mensaje Recibido: suscrito") >= 3, "tercera suscripción");
             await post("canal1", "pedido 3");
             waitFor(() => sql("SELECT param FROM maker") == "pedido 3", "pedido 3 en maker");
+            Assert.Equal(3, count(": WS Conectado"));
         }
 
         [Fact]
