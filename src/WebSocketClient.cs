@@ -14,7 +14,7 @@ namespace ws
             Console.WriteLine("Websocket client start");
         }
 
-        public bool connect(string url, MessagesClient bs)
+        public bool connect(string url, MessagesClient msgClient)
         {
             Console.WriteLine("Connectando a " + url);
             ws = new WebSocket(url);
@@ -22,17 +22,17 @@ namespace ws
             ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             ws.OnMessage += (sender, e) =>
             {
-                bs.onMsg(e.Data);
+                msgClient.onMsg(e.Data);
             };
 
             ws.OnOpen += (sender, e) =>
             {
-                bs.onOpen();
+                msgClient.onOpen();
             };
 
             ws.OnError += (sender, e) =>
             {
-                bs.onError(e);
+                msgClient.onError(e);
             };
 
             try
